@@ -94,7 +94,7 @@ namespace Figurines
         {
             // Design details are written first, then either the shattered line or the usual mold
             // info.
-            Mold.Info(dsc, Design);
+            Mold.Info(dsc, Design, raw: false);
             if (Shattered) dsc.AppendLine(Lang.Get("figurines:mold-shattered"));
             else base.GetBlockInfo(forPlayer, dsc);
         }

@@ -480,7 +480,7 @@ public static class FigurineMesher
         // The requested frame is clamped into the animation. For example, frame 40 of a 30-frame
         // animation becomes 29.
         float frame = GameMath.Clamp(pose.Frame, 0, animation.QuantityFrames - 1);
-        AnimationMetaData meta = new() {
+        AnimationMetaData meta = new AnimationMetaData() {
             Code = animation.Code,
             Animation = animation.Code,
             Weight = 1f,
