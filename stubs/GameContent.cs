@@ -162,7 +162,6 @@ namespace Vintagestory.GameContent
             if (Enum.TryParse(tree.GetString("layout"), out EnumGroundStorageLayout layout)) StorageProps = new GroundStorageProperties { Layout = layout };
             Inventory ??= new InventoryBase(4, worldAccessForResolve);
             for (int i = 0; i < Inventory.Count; i++) Inventory[i].Itemstack = tree.GetItemstack("slot" + i)?.Clone().ResolveBlockOrItem(worldAccessForResolve);
-            updateMeshes();
         }
 
         public override void GetBlockInfo(IPlayer forPlayer, StringBuilder dsc)

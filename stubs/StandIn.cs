@@ -6,6 +6,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Reflection;
+using System.Threading;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using Vintagestory.API.Client;
@@ -336,7 +337,15 @@ namespace Vintagestory.StandIn
             MarkBlockDirty(pos);
         }
 
-        public void MarkBlockDirty(BlockPos pos) => Redrawn.Add(pos.Copy());
+        /// <summary>Redraws the block: on the client, a display's meshes are made again off the main thread, as the game's tesselator does.</summary>
+        public void MarkBlockDirty(BlockPos pos)
+        {
+            Redrawn.Add(pos.Copy());
+            if (Side != EnumAppSide.Client || GetBlockEntity(pos) is not BlockEntityDisplay display) return;
+            var tesselator = new Thread(display.updateMeshes);
+            tesselator.Start();
+            tesselator.Join();
+        }
 
         public void MarkBlockEntityDirty(BlockPos pos)
         {
