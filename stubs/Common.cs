@@ -18,7 +18,7 @@ namespace Vintagestory.API.Common
 {
     public enum EnumAppSide { Server = 1, Client = 2, Universal = 3 }
     public enum EnumItemClass { Block, Item }
-    public enum EnumTool { Knife, Pickaxe, Axe, Sword, Shovel, Hammer, Saw, Chisel }
+    public enum EnumTool { Knife, Axe, Pickaxe }
     [Flags] public enum EnumBlockAccessFlags { None = 0, BuildOrBreak = 1, Use = 2, Traverse = 4 }
     public enum EnumHandHandling { NotHandled, Handled, PreventDefault, PreventDefaultAction, PreventDefaultAnimation }
     public enum EnumItemUseCancelReason { ReleasedMouse, ChangeSlot, Death, OutOfRange, Destroyed, MovedAway }
@@ -30,7 +30,6 @@ namespace Vintagestory.API.Common
         void Error(string format, params object[] args);
         void Warning(string format, params object[] args);
         void Event(string format, params object[] args);
-        void Notification(string format, params object[] args);
     }
 
     /// <summary>A domain and a path, written "domain:path"; no domain means the game's.</summary>
@@ -239,7 +238,6 @@ namespace Vintagestory.API.Common
 
         public CollectibleObject Collectible { get; set; }
         public EnumItemClass Class => Collectible is Block ? EnumItemClass.Block : EnumItemClass.Item;
-        public Item Item => Collectible as Item;
         public Block Block => Collectible as Block;
         public int StackSize { get; set; }
         public ITreeAttribute Attributes { get; set; } = new TreeAttribute();
@@ -311,7 +309,6 @@ namespace Vintagestory.API.Common
         public EnumMouseButton MouseButton { get; set; }
         public ItemStack[] Itemstacks { get; set; }
         public bool RequireFreeHand { get; set; }
-        public string HotKeyCode { get; set; }
     }
 
     public class BlockSelection
@@ -644,7 +641,6 @@ namespace Vintagestory.API.Common.Entities
     public class EntityPos
     {
         public double X, Y, Z;
-        public float Yaw;
         public Vec3d XYZ => new(X, Y, Z);
     }
 
@@ -666,8 +662,6 @@ namespace Vintagestory.API.Common.Entities
     public class EntityProperties
     {
         public AssetLocation Code { get; set; }
-        public string Class { get; set; }
-        public JsonObject Attributes { get; set; }
         public EntityClientProperties Client { get; set; }
     }
 

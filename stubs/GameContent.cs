@@ -84,10 +84,7 @@ namespace Vintagestory.GameContent
         string GetMeshCacheKey(ItemSlot slot);
     }
 
-    public class DisplayableAttributes
-    {
-        public float Scale = 1;
-    }
+    public class DisplayableAttributes { }
 
     public interface IDisplayableProps
     {

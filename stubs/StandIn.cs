@@ -36,7 +36,6 @@ namespace Vintagestory.StandIn
         public void Error(string format, params object[] args) => Log("Error", format, args);
         public void Warning(string format, params object[] args) => Log("Warning", format, args);
         public void Event(string format, params object[] args) => Log("Event", format, args);
-        public void Notification(string format, params object[] args) => Log("Notification", format, args);
     }
 
     /// <summary>Every file below each asset folder's domain folders, read into memory.</summary>

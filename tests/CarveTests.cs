@@ -17,6 +17,8 @@ public class CarveTests
     static GuiElementTextButton[] Buttons(GuiDialogCarve dialog) => dialog.SingleComposer.Elements.OfType<GuiElementTextButton>().ToArray();
     static string[] Cards(GuiDialogCarve dialog) => Buttons(dialog).Select(b => b.Text).Where(t => t.Length > 1 && t != "Select").ToArray();
 
+    static bool Shows(GuiDialogCarve dialog, string text) => dialog.SingleComposer.Elements.OfType<GuiElementStaticText>().Any(t => t.Text == text);
+
     static BEFigurineBlank Blank(GameSide side, BlockPos pos) => (BEFigurineBlank)side.World.GetBlockEntity(pos);
     static void Choose(GameBoot boot, BlockPos pos, string choice) => boot.ClientApi.Network.SendBlockEntityPacket(pos, BEFigurineBlank.ChoosePacket, Encoding.UTF8.GetBytes(choice));
 
@@ -44,10 +46,10 @@ public class CarveTests
         // Picking the card, then the next pose, then Select.
         Buttons(dialog).Single(b => b.Text == "Male wolf").Click();
         boot.Tick();
-        Assert.Contains(dialog.SingleComposer.Elements.OfType<GuiElementStaticText>(), t => t.Text == "Selected: Male wolf");
+        Assert.True(Shows(dialog, "Selected: Male wolf"));
         Buttons(dialog).Last(b => b.Text == ">").Click();
         boot.Tick();
-        Assert.Contains(dialog.SingleComposer.Elements.OfType<GuiElementStaticText>(), t => t.Text == "sitting");
+        Assert.True(Shows(dialog, "sitting"));
         Buttons(dialog).Single(b => b.Text == "Select").Click();
 
         Assert.False(dialog.IsOpened());
@@ -67,7 +69,7 @@ public class CarveTests
         boot.InteractBlock(pos);
         var dialog = Picker(boot);
         Assert.Equal(12, Cards(dialog).Length);
-        Assert.Contains(dialog.SingleComposer.Elements.OfType<GuiElementStaticText>(), t => t.Text == "Page 1 of 2");
+        Assert.True(Shows(dialog, "Page 1 of 2"));
         Buttons(dialog).First(b => b.Text == ">").Click();
         boot.Tick();
         Assert.Equal(new[] { "Female wolf", "Male wolf", "Rooster" }.Length, Cards(dialog).Length);
@@ -78,10 +80,10 @@ public class CarveTests
         boot.Tick();
         Buttons(dialog).Last(b => b.Text == "<").Click();
         boot.Tick();
-        Assert.Contains(dialog.SingleComposer.Elements.OfType<GuiElementStaticText>(), t => t.Text == "sitting");
+        Assert.True(Shows(dialog, "sitting"));
         Buttons(dialog).Last(b => b.Text == ">").Click();
         boot.Tick();
-        Assert.Contains(dialog.SingleComposer.Elements.OfType<GuiElementStaticText>(), t => t.Text == "standing");
+        Assert.True(Shows(dialog, "standing"));
     }
 
     [Fact]
