@@ -161,6 +161,19 @@ namespace Vintagestory.GameContent
             for (int i = 0; i < Inventory.Count; i++) Inventory[i].Itemstack = tree.GetItemstack("slot" + i)?.Clone().ResolveBlockOrItem(worldAccessForResolve);
         }
 
+        /// <summary>Replaces this with the given block, whose ground storage takes the layout, the angle and these stacks.</summary>
+        public BlockEntityGroundStorage MoveInto(int blockId, ItemStack[] stacks)
+        {
+            var (props, angle) = (StorageProps, MeshAngle);
+            Api.World.BlockAccessor.SetBlock(blockId, Pos);
+            if (Api.World.BlockAccessor.GetBlockEntity(Pos) is not BlockEntityGroundStorage storage) return null;
+            storage.ForceStorageProps(props);
+            storage.MeshAngle = angle;
+            for (int i = 0; i < stacks.Length; i++) storage.Inventory[i].Itemstack = stacks[i];
+            storage.MarkDirty(true);
+            return storage;
+        }
+
         public override void GetBlockInfo(IPlayer forPlayer, StringBuilder dsc)
         {
             foreach (var slot in Inventory.Slots.Where(s => !s.Empty)) dsc.AppendLine(slot.Itemstack.GetName());
@@ -173,15 +186,7 @@ namespace Vintagestory.GameContent
         public bool TryCreateKiln(IWorldAccessor world, IPlayer byPlayer, BlockPos pos)
         {
             if (world.BlockAccessor.GetBlockEntity(pos) is not BlockEntityGroundStorage storage || storage.Inventory.Slots.All(s => s.Empty)) return false;
-            var stacks = storage.Inventory.Slots.Select(s => s.Itemstack).ToArray();
-            var (props, angle) = (storage.StorageProps, storage.MeshAngle);
-            world.BlockAccessor.SetBlock(BlockId, pos);
-            if (world.BlockAccessor.GetBlockEntity(pos) is not BlockEntityPitKiln kiln) return false;
-            kiln.ForceStorageProps(props);
-            kiln.MeshAngle = angle;
-            for (int i = 0; i < stacks.Length; i++) kiln.Inventory[i].Itemstack = stacks[i];
-            kiln.MarkDirty(true);
-            return true;
+            return storage.MoveInto(BlockId, storage.Inventory.Slots.Select(s => s.Itemstack).ToArray()) is BlockEntityPitKiln;
         }
     }
 
@@ -194,13 +199,7 @@ namespace Vintagestory.GameContent
             var fired = Inventory.Slots.Select(slot => slot.Itemstack is { } stack
                 && stack.Collectible.GetCombustibleProperties(world, stack, Pos)?.SmeltedStack?.ResolvedItemstack is { } smelted
                     ? new ItemStack(smelted.Collectible, stack.StackSize) { Attributes = smelted.Attributes.Clone() } : slot.Itemstack).ToArray();
-            var (props, angle) = (StorageProps, MeshAngle);
-            world.BlockAccessor.SetBlock(world.GetBlock(new AssetLocation("groundstorage")).BlockId, Pos);
-            if (world.BlockAccessor.GetBlockEntity(Pos) is not BlockEntityGroundStorage storage) return;
-            storage.ForceStorageProps(props);
-            storage.MeshAngle = angle;
-            for (int i = 0; i < fired.Length; i++) storage.Inventory[i].Itemstack = fired[i];
-            storage.MarkDirty(true);
+            MoveInto(world.GetBlock(new AssetLocation("groundstorage")).BlockId, fired);
         }
     }
 
