@@ -336,15 +336,7 @@ namespace Vintagestory.StandIn
             MarkBlockDirty(pos);
         }
 
-        /// <summary>Redraws the block: on the client, a display's meshes are made again off the main thread, as the game's tesselator does.</summary>
-        public void MarkBlockDirty(BlockPos pos)
-        {
-            Redrawn.Add(pos.Copy());
-            if (Side != EnumAppSide.Client || GetBlockEntity(pos) is not BlockEntityDisplay display) return;
-            var tesselator = new Thread(display.updateMeshes);
-            tesselator.Start();
-            tesselator.Join();
-        }
+        public void MarkBlockDirty(BlockPos pos) => Redrawn.Add(pos.Copy());
 
         public void MarkBlockEntityDirty(BlockPos pos)
         {
@@ -353,6 +345,13 @@ namespace Vintagestory.StandIn
                 var tree = new TreeAttribute();
                 entity.ToTreeAttributes(tree);
                 copy.FromTreeAttributes(tree.Clone(), Partner);
+                // The client makes a display's meshes off the main thread, as the game's tesselator does.
+                if (copy is BlockEntityDisplay display)
+                {
+                    var tesselator = new Thread(display.updateMeshes);
+                    tesselator.Start();
+                    tesselator.Join();
+                }
                 Partner.MarkBlockDirty(pos);
             }
         }
