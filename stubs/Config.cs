@@ -2,7 +2,8 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.Text.RegularExpressions;
+using Vintagestory.API.Common;
+using Vintagestory.API.Util;
 
 namespace Vintagestory.API.Config
 {
@@ -28,8 +29,7 @@ namespace Vintagestory.API.Config
         public static string GetMatching(string key, params object[] args)
         {
             if (entries.ContainsKey(Full(key))) return Get(key, args);
-            var found = entries.FirstOrDefault(e => e.Key.Contains('*')
-                && Regex.IsMatch(Full(key), "^" + Regex.Escape(e.Key).Replace("\\*", ".*") + "$"));
+            var found = entries.FirstOrDefault(e => e.Key.Contains('*') && WildcardUtil.Match(new AssetLocation(e.Key), new AssetLocation(Full(key))));
             return found.Key != null ? Format(found.Value, args) : key;
         }
 
