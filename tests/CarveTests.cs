@@ -99,7 +99,7 @@ public class CarveTests
         Assert.True(Blank(boot.Client, pos).HasChoice);
     }
 
-    static BlockPos ReadyToCarve(GameBoot boot)
+    internal static BlockPos ReadyToCarve(GameBoot boot)
     {
         var pos = boot.Place("figurines:figurineblank");
         Choose(boot, pos, "deer|normal");

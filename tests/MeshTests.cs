@@ -64,9 +64,7 @@ public class MeshTests
     public void InGroundStorageTheMeshIsBuiltOnTheMainThreadThenRedrawn()
     {
         using var boot = Game.Boot();
-        var pos = boot.Place("figurines:figurineblank");
-        boot.ClientApi.Network.SendBlockEntityPacket(pos, BEFigurineBlank.ChoosePacket, System.Text.Encoding.UTF8.GetBytes("deer|normal"));
-        boot.Give("game:knife-flint");
+        var pos = CarveTests.ReadyToCarve(boot);
         boot.InteractBlock(pos, 5);
         // The deer's antlers go into the atlas, which waits for the main thread; the game draws blocks off it.
         var storage = (BlockEntityGroundStorage)boot.Client.World.GetBlockEntity(pos);
