@@ -104,7 +104,8 @@ public sealed class BlockFigurineBlank : Block {
 		// The knife takes one point of damage per finished carve.
 		slot.Itemstack.Collectible.DamageItem(world, byPlayer.Entity, slot);
 
-		world.PlaySoundAt(DoneSound, blockSel.Position, 0, byPlayer);
+		// Only the server plays it, so no player is left out as having played it already.
+		world.PlaySoundAt(DoneSound, blockSel.Position, 0, null);
 		// Put the figurine down on the ground in place of the blank; failing that, hand it to the player.
 		if (!StandOnTheGround(world, byPlayer, blockSel.Position, stack)) {
 			// Clears the blank before handing the figurine over, so a failed ground placement

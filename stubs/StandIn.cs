@@ -295,7 +295,9 @@ namespace Vintagestory.StandIn
         public bool TryAccess(IPlayer player, BlockPos pos, EnumBlockAccessFlags accessFlag) => true;
 
         public void SpawnCubeParticles(Vec3d pos, ItemStack item, float radius, int quantity, float scale = 1, IPlayer dualCallByPlayer = null, Vec3f velocity = null) => Particles += quantity;
-        public void PlaySoundAt(AssetLocation location, BlockPos pos, double yOffset, IPlayer dualCallByPlayer = null, bool randomizePitch = true, float range = 32, float volume = 1) => Sounds.Add(location.ToString());
+        /// <summary>The client hears its own calls; a server call reaches it unless its player is the dual caller, who played it already.</summary>
+        public void PlaySoundAt(AssetLocation location, BlockPos pos, double yOffset, IPlayer dualCallByPlayer = null, bool randomizePitch = true, float range = 32, float volume = 1)
+            => (Partner is null ? this : dualCallByPlayer is null ? Partner : null)?.Sounds.Add(location.ToString());
 
         public ILoadedSound LoadSound(SoundParams param)
         {

@@ -123,6 +123,7 @@ public class CarveTests
         Assert.Equal(GameMath.PIHALF, storage.MeshAngle, 4);
         Assert.Equal(49, boot.Client.Player.ActiveHotbarSlot.Itemstack.Collectible.GetRemainingDurability(boot.Client.Player.ActiveHotbarSlot.Itemstack));
         Assert.DoesNotContain("knifecut", boot.Client.Player.Entity.Animations);
+        Assert.Contains("game:sounds/block/planks", boot.Client.World.Sounds);
     }
 
     [Fact]
