@@ -79,14 +79,14 @@ namespace Figurines
         public override void ToTreeAttributes(ITreeAttribute tree)
         {
             base.ToTreeAttributes(tree);
-            if (Design != null) Design.WriteTo(tree.GetOrAddTreeAttribute("figurinemold"));
+            if (Design != null) Design.WriteTo(tree.GetOrAddTreeAttribute(FigurineData.MoldKey));
         }
 
         public override void FromTreeAttributes(ITreeAttribute tree, IWorldAccessor worldForResolve)
         {
             // The design is read before the base state, so it is already set while the base
             // loading runs.
-            Design = FigurineData.FromTree(tree.GetTreeAttribute("figurinemold"));
+            Design = FigurineData.FromTree(tree.GetTreeAttribute(FigurineData.MoldKey));
             base.FromTreeAttributes(tree, worldForResolve);
         }
 

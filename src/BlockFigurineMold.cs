@@ -27,13 +27,13 @@ namespace Figurines;
 /// </summary>
 internal static class Mold {
     /// <summary>The design a mould stack carries, whichever of the two blocks it is.</summary>
-    public static FigurineData DesignOf(ItemStack stack) => FigurineData.Of(stack, "figurinemold");
+    public static FigurineData DesignOf(ItemStack stack) => FigurineData.Of(stack, FigurineData.MoldKey);
 
     public static ItemStack StackWith(Block block, FigurineData design) {
         var stack = new ItemStack(block);
         // With a null design the stack gets no "figurinemold" attribute, which makes it a blank
         // mould.
-        design?.WriteTo(stack, "figurinemold");
+        design?.WriteTo(stack, FigurineData.MoldKey);
         return stack;
     }
 
@@ -96,7 +96,7 @@ public sealed class BlockFigurineMoldRaw : Block {
         var capi = world.Api as ICoreClientAPI;
 
         if (held.Itemstack?.Collectible is ItemFigurine) {
-            var data = FigurineData.Of(held.Itemstack, "figurine");
+            var data = FigurineData.Of(held.Itemstack, FigurineData.Key);
             // Only a full wooden figurine can imprint, so metal figurines and stacks without data
             // are refused.
             if (data == null || data.Material != "wood") {
@@ -199,7 +199,7 @@ public sealed class BlockFigurineMoldRaw : Block {
         // changes the block's shared combustible data.
         var props = baseProps.Clone();
         var copy = stacked.Clone();
-        Mold.DesignOf(stack).WriteTo(copy, "figurinemold");
+        Mold.DesignOf(stack).WriteTo(copy, FigurineData.MoldKey);
         props.SmeltedStack.ResolvedItemstack = copy;
         return props;
     }
@@ -238,14 +238,14 @@ public sealed class BEFigurineMoldRaw : BlockEntity {
         base.ToTreeAttributes(tree);
         // The design is written under the same key that mould stacks use, and nothing is written
         // for a blank mould.
-        Design?.WriteTo(tree.GetOrAddTreeAttribute("figurinemold"));
+        Design?.WriteTo(tree.GetOrAddTreeAttribute(FigurineData.MoldKey));
     }
 
     public override void FromTreeAttributes(ITreeAttribute tree, IWorldAccessor worldAccessForResolve) {
         base.FromTreeAttributes(tree, worldAccessForResolve);
         // Reads back the subtree that ToTreeAttributes wrote, so a reload or client sync restores
         // the design.
-        Design = FigurineData.FromTree(tree.GetTreeAttribute("figurinemold"));
+        Design = FigurineData.FromTree(tree.GetTreeAttribute(FigurineData.MoldKey));
     }
 
     public override void GetBlockInfo(IPlayer forPlayer, StringBuilder dsc) {

@@ -322,7 +322,7 @@ public static class FigurineMesher
 
         // What the model points at is towards -X, and what is put on the
         // block faces south.
-        mesh.Rotate(new Vec3f(0.5f, 0f, 0.5f), 0f, (float)Math.PI / 2f, 0f);
+        mesh.Rotate(new Vec3f(0.5f, 0f, 0.5f), 0f, GameMath.PIHALF, 0f);
         // The returned mesh is in model units around the block origin. Build's Place does the
         // centring and sizing.
         return mesh;

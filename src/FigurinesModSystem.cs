@@ -204,8 +204,8 @@ public sealed class FigurinesModSystem : ModSystem
         // Stacks are grouped by creature family; a stack without figurine data gets the empty key
         // and a null group name.
         Handbook.HandbookGroups.Register(item,
-            stack => FamilyOf(FigurineData.Of(stack, "figurine")?.Creature) ?? "",
-            stack => FamilyOf(FigurineData.Of(stack, "figurine")?.Creature) is string family
+            stack => FamilyOf(FigurineData.Of(stack, FigurineData.Key)?.Creature) ?? "",
+            stack => FamilyOf(FigurineData.Of(stack, FigurineData.Key)?.Creature) is string family
                 ? Lang.Get("figurines:figurine-group", FamilyName(family)) : null,
             requirements);
 
@@ -215,7 +215,7 @@ public sealed class FigurinesModSystem : ModSystem
         // A non-carvable (reward) pose shows no metals section. Any other stack, including one
         // whose creature or pose is unknown, lists every castable metal.
         string FamilyCastMetals(ItemStack stack) =>
-            FigurineData.Of(stack, "figurine") is { } data
+            FigurineData.Of(stack, FigurineData.Key) is { } data
                 && Creature(data.Creature)?.PoseByCode(data.Pose) is { Carvable: false } ? null : CastableMetals();
 
         Handbook.HandbookGroups.AddSection(item, "figurines:handbook-metals-title", (capi, stack) => FamilyCastMetals(stack));
@@ -242,10 +242,10 @@ public sealed class FigurinesModSystem : ModSystem
             foreach (var design in group)
             {
                 var view = new TreeAttribute();
-                view.SetString("design", design.Code);
+                view.SetString(ItemFigurineSpecial.DesignKey, design.Code);
                 // The design code is written as both design and type, and the resolved stack comes
                 // from ItemFigurineSpecial.Make rather than from these attributes.
-                view.SetString("type", design.Code);
+                view.SetString(FigurineData.TypeAttribute, design.Code);
                 var snapshot = new JsonItemStack
                 {
                     Type = EnumItemClass.Item, Code = designItem.Code, StackSize = 1,
@@ -297,8 +297,8 @@ public sealed class FigurinesModSystem : ModSystem
     static JsonItemStack Stack(Item item, FigurineData data)
     {
         var attr = new TreeAttribute();
-        data.WriteTo(attr.GetOrAddTreeAttribute("figurine"));
-        attr.SetString("type", data.DisplayType);
+        data.WriteTo(attr.GetOrAddTreeAttribute(FigurineData.Key));
+        attr.SetString(FigurineData.TypeAttribute, data.DisplayType);
         // The JSON form carries the figurine subtree and the type for the creative tab.
         // ResolvedItemstack is set here so the stack needs no later resolve, and it gets the same
         // figurine data.
@@ -308,7 +308,7 @@ public sealed class FigurinesModSystem : ModSystem
             Attributes = new JsonObject(JToken.Parse(attr.ToJsonToken())),
         };
         stack.ResolvedItemstack = new ItemStack(item, 1);
-        data.WriteTo(stack.ResolvedItemstack, "figurine");
+        data.WriteTo(stack.ResolvedItemstack, FigurineData.Key);
         return stack;
     }
 

@@ -284,7 +284,7 @@ public sealed class GuiDialogCarve : GuiDialogGeneric
         if (selected == null || selectedPose == null) return true;
 
         // The creature and pose by their codes, so whatever is selected is what is committed.
-        capi.Network.SendBlockEntityPacket(pos, 1001, Encoding.UTF8.GetBytes(selected + "|" + selectedPose));
+        capi.Network.SendBlockEntityPacket(pos, BEFigurineBlank.ChoosePacket, Encoding.UTF8.GetBytes(selected + "|" + selectedPose));
         TryClose();
         return true;
     }

@@ -31,18 +31,18 @@ public sealed class ItemFigurine : Item, IContainedMeshSource, IDisplayableProps
         // stack.
         if (world.GetItem(new AssetLocation("figurines:figurine")) is not { } item) return null;
         var stack = new ItemStack(item, 1);
-        data.WriteTo(stack, "figurine");
+        data.WriteTo(stack, FigurineData.Key);
         return stack;
     }
 
     /// <summary>The material set on a stack that carries no full figurine yet.</summary>
     static string AnyMaterialOf(ItemStack stack) =>
-        FigurineData.Of(stack, "figurine") == null ? stack?.Attributes?.GetTreeAttribute("figurine")?.GetString("material") : null;
+        FigurineData.Of(stack, FigurineData.Key) == null ? stack?.Attributes?.GetTreeAttribute(FigurineData.Key)?.GetString("material") : null;
 
     /// <summary>Its figurine, or - for a stack without one - an example built from the
     /// first creature, so it still has something to show.</summary>
     FigurineData DataOrExample(ItemStack stack) {
-        if (FigurineData.Of(stack, "figurine") is { } data) return data;
+        if (FigurineData.Of(stack, FigurineData.Key) is { } data) return data;
         // With no creatures loaded there is nothing to show as an example, and the caller keeps
         // the default model.
         if (api.ModLoader.GetModSystem<FigurinesModSystem>(true).Creatures.FirstOrDefault() is not { } creature) return null;
@@ -57,7 +57,7 @@ public sealed class ItemFigurine : Item, IContainedMeshSource, IDisplayableProps
     public override string GetHeldItemName(ItemStack itemStack) {
         // A stack with only a material is named with figurine-any, and a stack with neither data
         // nor material keeps the base name.
-        if (FigurineData.Of(itemStack, "figurine") is not { } data) {
+        if (FigurineData.Of(itemStack, FigurineData.Key) is not { } data) {
             var any = AnyMaterialOf(itemStack);
             return any == null ? base.GetHeldItemName(itemStack) : Lang.Get("figurines:figurine-any", MaterialName(any));
         }
@@ -92,7 +92,7 @@ public sealed class ItemFigurine : Item, IContainedMeshSource, IDisplayableProps
     // A collector's figurine says which box takes it; any other says what it is carved or cast in.
     public override void GetHeldItemInfo(ItemSlot inSlot, StringBuilder dsc, IWorldAccessor world, bool withDebugInfo) {
         base.GetHeldItemInfo(inSlot, dsc, world, withDebugInfo);
-        if (FigurineData.Of(inSlot.Itemstack, "figurine") is not { } data) return;
+        if (FigurineData.Of(inSlot.Itemstack, FigurineData.Key) is not { } data) return;
         var pose = FigurinesModSystem.Instance?.Creature(data.Creature)?.PoseByCode(data.Pose);
         // True when the pose is unknown or carvable. Such figurines say "carved" for wood, or
         // "cast" with the lowercased material name for anything else, while non-carvable poses
@@ -142,7 +142,7 @@ public sealed class ItemFigurine : Item, IContainedMeshSource, IDisplayableProps
     public MeshData GenMesh(ItemSlot slot, ITextureAtlasAPI targetAtlas, BlockPos atBlockPos) {
         // The server draws no meshes, so it always gets null here.
         if (api is not ICoreClientAPI capi) return null;  // the server draws no meshes
-        if (FigurineData.Of(slot.Itemstack, "figurine") is not { } data) return null;  // keep the placeholder
+        if (FigurineData.Of(slot.Itemstack, FigurineData.Key) is not { } data) return null;  // keep the placeholder
         // Asks the mesher for the mesh first, which can finish it at once, before checking whether
         // it is done.
         FigurineMesher.Get(capi, data);
@@ -172,7 +172,7 @@ public sealed class ItemFigurine : Item, IContainedMeshSource, IDisplayableProps
 
     // Our own key per figurine, marked while its mesh is still being built.
     public string GetMeshCacheKey(ItemSlot slot) {
-        var data = FigurineData.Of(slot.Itemstack, "figurine");
+        var data = FigurineData.Of(slot.Itemstack, FigurineData.Key);
         var key = $"{Code}|{data?.MeshKey}";
         // While the mesh is unbuilt, the key ends in "|wait", for example "<code>|<meshkey>|wait".
         // Once IsDone flips the key changes, and the container calls GenMesh again instead of

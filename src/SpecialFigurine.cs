@@ -233,7 +233,7 @@ namespace Figurines
             stack.Attributes.SetString(DesignKey, def.Code);
             // The design code is stored under both attribute keys; Def reads it back from
             // DesignKey.
-            stack.Attributes.SetString("type", def.Code);
+            stack.Attributes.SetString(FigurineData.TypeAttribute, def.Code);
             return stack;
         }
 
