@@ -194,11 +194,11 @@ public sealed class BlockFigurineMoldRaw : Block {
         if (stack == null) return baseProps;
         // Returning null for a blank mould, or one with no resolved fired stack, means it cannot
         // be fired.
-        if (Mold.DesignOf(stack) == null || baseProps?.SmeltedStack?.ResolvedItemstack is not { } stacked) return null;
+        if (Mold.DesignOf(stack) == null || baseProps?.SmeltedStack?.ResolvedItemstack is not { } smelted) return null;
         // Both the properties and the resolved stack are cloned, so writing the design never
         // changes the block's shared combustible data.
         var props = baseProps.Clone();
-        var copy = stacked.Clone();
+        var copy = smelted.Clone();
         Mold.DesignOf(stack).WriteTo(copy, FigurineData.MoldKey);
         props.SmeltedStack.ResolvedItemstack = copy;
         return props;

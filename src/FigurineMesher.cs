@@ -362,12 +362,12 @@ public static class FigurineMesher
             if (dimension > 0)
             {
                 SizeSettings global = FigurinesModSystem.Instance?.Sizes ?? new SizeSettings();
-                float entityHeight = dimension * (capi.World.GetEntityType(new AssetLocation(def.Entity))?.Client?.Size ?? 1f);
+                float entitySize = dimension * (capi.World.GetEntityType(new AssetLocation(def.Entity))?.Client?.Size ?? 1f);
                 // Example: a longest dimension of 2 with entity Size 1.5 gives 3. With Scale 0.25
                 // that is 0.75, clamped to the Smallest and Largest settings, and chosenScale is
                 // 0.75 / 2 = 0.375. A creature Size of 0.5 instead gives 0.5 / 2 = 0.25.
-                float npcSize = def.Size ?? Math.Clamp(entityHeight * global.Scale, global.Smallest, global.Largest);
-                chosenScale = npcSize / dimension;
+                float figurineSize = def.Size ?? Math.Clamp(entitySize * global.Scale, global.Smallest, global.Largest);
+                chosenScale = figurineSize / dimension;
             }
         }
 

@@ -176,7 +176,7 @@ public sealed class FigurinesModSystem : ModSystem
         // The other castable materials stay off the tab; one stack per creature in each of them is
         // passed to the handbook as requirements instead. In the example above these are tin and
         // y.
-        var carvable = Materials.Values.Where(m => m.Castable && !casts.Contains(m.Code)).ToArray();
+        var otherMetals = Materials.Values.Where(m => m.Castable && !casts.Contains(m.Code)).ToArray();
 
         foreach (var creature in Creatures)
         {
@@ -189,7 +189,7 @@ public sealed class FigurinesModSystem : ModSystem
             {
                 foreach (var casting in casts)
                     stacks.Add(Stack(item, new FigurineData { Creature = creature.Code, Pose = firstPose.Code, Material = casting }));
-                foreach (var metal in carvable)
+                foreach (var metal in otherMetals)
                     requirements.Add(Stack(item,
                         new FigurineData { Creature = creature.Code, Pose = firstPose.Code, Material = metal.Code }).ResolvedItemstack);
             }
@@ -238,7 +238,7 @@ public sealed class FigurinesModSystem : ModSystem
             // is logged and its designs are skipped.
             var designItem = api.World.GetItem(new AssetLocation(group.Key));
             if (designItem == null) { api.Logger.Error("[Figurines] No item {0} for its designs", group.Key); continue; }
-            var stacks1 = new List<JsonItemStack>();
+            var designStacks = new List<JsonItemStack>();
             foreach (var design in group)
             {
                 var view = new TreeAttribute();
@@ -252,9 +252,9 @@ public sealed class FigurinesModSystem : ModSystem
                     Attributes = new JsonObject(JToken.Parse(view.ToJsonToken())),
                 };
                 snapshot.ResolvedItemstack = ItemFigurineSpecial.Make(api.World, design, 1);
-                stacks1.Add(snapshot);
+                designStacks.Add(snapshot);
             }
-            designItem.CreativeInventoryStacks = new[] { new CreativeTabAndStackList { Tabs = new[] { "general", "figurines" }, Stacks = stacks1.ToArray() } };
+            designItem.CreativeInventoryStacks = new[] { new CreativeTabAndStackList { Tabs = new[] { "general", "figurines" }, Stacks = designStacks.ToArray() } };
             // Registered without grouping functions or requirements; only the guide section is
             // added.
             Handbook.HandbookGroups.Register(designItem, null, null, null);

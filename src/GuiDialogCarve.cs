@@ -68,8 +68,8 @@ public sealed class GuiDialogCarve : GuiDialogGeneric
         this.pos = pos.Copy();
 
         // A creature with nothing carvable has nothing for the grid to do with it.
-        var systems = capi.ModLoader.GetModSystem<FigurinesModSystem>(true);
-        foreach (var creature in systems.Creatures)
+        var defs = capi.ModLoader.GetModSystem<FigurinesModSystem>(true);
+        foreach (var creature in defs.Creatures)
         {
             var pose = creature.CarvablePoses.FirstOrDefault();
             if (pose == null) continue;
@@ -146,22 +146,22 @@ public sealed class GuiDialogCarve : GuiDialogGeneric
         var content = ElementBounds.Fill.WithFixedPadding(GuiStyle.ElementToDialogPadding);
         content.BothSizing = ElementSizing.FitToChildren;
 
-        var bounds = GuiComposerHelpers.AddDialogTitleBar(GuiComposerHelpers
+        var composer = GuiComposerHelpers.AddDialogTitleBar(GuiComposerHelpers
             .AddShadedDialogBG(capi.Gui.CreateCompo("figurines-carve", ElementStdBounds.AutosizedMainDialog.WithAlignment(EnumDialogArea.CenterMiddle)), content),
             DialogTitle, () => TryClose(), null, null, null);
 
         // Top of the grid, below the search box (35 to 65) and the tabs (75 to 100).
         double y = 110;
 
-        bounds.BeginChildElements(content);
-        bounds.AddTextInput(ElementBounds.Fixed(0, 35, dialogW, 30), OnSearch, CairoFont.WhiteSmallText(), "search");
+        composer.BeginChildElements(content);
+        composer.AddTextInput(ElementBounds.Fixed(0, 35, dialogW, 30), OnSearch, CairoFont.WhiteSmallText(), "search");
 
         // One tab for each mod that adds a creature to the grid, under the name the mod gives itself.
         var tabs = new[] { Lang.Get("figurines:carve-tab-all"), Lang.Get("figurines:carve-tab-vanilla") }
             .Concat(modTabs.Select(m => m.Name)).Select((text, i) => new GuiTab { Name = text, DataInt = i, Active = i == filter }).ToArray();
         // Choosing a tab returns to the first page, since the old page may not exist under the new
         // filter.
-        bounds.AddHorizontalTabs(tabs, ElementBounds.Fixed(0, 75, dialogW, 25), i => Later(() =>
+        composer.AddHorizontalTabs(tabs, ElementBounds.Fixed(0, 75, dialogW, 25), i => Later(() =>
         {
             filter = i;
             page = 0;
@@ -169,7 +169,7 @@ public sealed class GuiDialogCarve : GuiDialogGeneric
 
         var items = Shown().Skip(page * PerPage).Take(PerPage).ToList();
         // Shows a message instead of an empty grid when the filter and search match nothing.
-        if (items.Count == 0) bounds.AddStaticText(Lang.Get("figurines:carve-nothing"), CairoFont.WhiteSmallText(), ElementBounds.Fixed(0, y + 10, dialogW, 30));
+        if (items.Count == 0) composer.AddStaticText(Lang.Get("figurines:carve-nothing"), CairoFont.WhiteSmallText(), ElementBounds.Fixed(0, y + 10, dialogW, 30));
 
         for (int i = 0; i < items.Count; i++)
         {
@@ -180,12 +180,12 @@ public sealed class GuiDialogCarve : GuiDialogGeneric
 
             // The selected creature's inset is drawn at 0.95 instead of 0.6, which marks the
             // selection.
-            bounds.AddInset(ElementBounds.Fixed(cx, cy, CardW, CardH), 2, creature.Code == selected ? 0.95f : 0.6f);
-            bounds.AddRichtext(new[] { new ItemstackTextComponent(capi, preview, IconSize, 0, EnumFloat.Inline, _ => Later(() => Select(creature))) },
+            composer.AddInset(ElementBounds.Fixed(cx, cy, CardW, CardH), 2, creature.Code == selected ? 0.95f : 0.6f);
+            composer.AddRichtext(new[] { new ItemstackTextComponent(capi, preview, IconSize, 0, EnumFloat.Inline, _ => Later(() => Select(creature))) },
                 ElementBounds.Fixed(cx + (CardW - IconSize) / 2, cy + 2, IconSize + 4, IconSize + 2));
 
             // The name is a button that selects the creature, as does clicking its icon.
-            bounds.AddSmallButton(name, () =>
+            composer.AddSmallButton(name, () =>
             {
                 Later(() => Select(creature));
                 return true;
@@ -193,19 +193,19 @@ public sealed class GuiDialogCarve : GuiDialogGeneric
         }
 
         // Page controls below the grid.
-        double rows = (CardH + Gap) * Rows;
+        double gridHeight = (CardH + Gap) * Rows;
         // Sits just below a full three-row grid (110 + 318 + 4 = 432), even when the page holds
         // fewer cards.
-        double by = y + rows + 4;
-        bounds.AddSmallButton("<", () =>
+        double by = y + gridHeight + 4;
+        composer.AddSmallButton("<", () =>
         {
             // Going below the first page or past the last is undone by the clamp in the next
             // Compose.
             Later(() => page--);
             return true;
         }, ElementBounds.Fixed(dialogW / 2 - 90, by, 30, 24), EnumButtonStyle.Normal);
-        bounds.AddStaticText(Lang.Get("figurines:carve-page", page + 1, pages), CairoFont.WhiteSmallText().WithOrientation(EnumTextOrientation.Center), ElementBounds.Fixed(dialogW / 2 - 55, by + 3, 110, 24));
-        bounds.AddSmallButton(">", () =>
+        composer.AddStaticText(Lang.Get("figurines:carve-page", page + 1, pages), CairoFont.WhiteSmallText().WithOrientation(EnumTextOrientation.Center), ElementBounds.Fixed(dialogW / 2 - 55, by + 3, 110, 24));
+        composer.AddSmallButton(">", () =>
         {
             Later(() => page++);
             return true;
@@ -216,38 +216,38 @@ public sealed class GuiDialogCarve : GuiDialogGeneric
         double py = by + 40;
         // Yields the default tuple when nothing is selected, which skips the whole panel below.
         var entry = all.FirstOrDefault(x => x.Creature.Code == selected);
-        bounds.AddInset(ElementBounds.Fixed(0, py, 110, 110), 3, 0.7f);
+        composer.AddInset(ElementBounds.Fixed(0, py, 110, 110), 3, 0.7f);
         if (entry.Creature != null)
         {
             // Falls back to the card's first-pose preview if this pose's stack cannot be made.
             var preview = Wooden(entry.Creature, selectedPose) ?? entry.Preview;
-            bounds.AddRichtext(new[] { new ItemstackTextComponent(capi, preview, CardH) }, ElementBounds.Fixed(5, py + 5, 104, 104));
-            bounds.AddStaticText(Lang.Get("figurines:carve-selected", entry.Name), CairoFont.WhiteSmallishText(), ElementBounds.Fixed(125, py + 2, dialogW - 125, 30));
+            composer.AddRichtext(new[] { new ItemstackTextComponent(capi, preview, CardH) }, ElementBounds.Fixed(5, py + 5, 104, 104));
+            composer.AddStaticText(Lang.Get("figurines:carve-selected", entry.Name), CairoFont.WhiteSmallishText(), ElementBounds.Fixed(125, py + 2, dialogW - 125, 30));
 
-            bounds.AddStaticText(Lang.Get("figurines:carve-material"), CairoFont.WhiteSmallText(), ElementBounds.Fixed(125, py + 32, dialogW - 125, 24));
+            composer.AddStaticText(Lang.Get("figurines:carve-material"), CairoFont.WhiteSmallText(), ElementBounds.Fixed(125, py + 32, dialogW - 125, 24));
             var poses = entry.Creature.CarvablePoses.Select(p => p.Code).ToList();
             // A pose that is not in the list counts as index 0; the list is never empty, because
             // the constructor drops creatures with no carvable pose.
             int at = Math.Max(0, poses.IndexOf(selectedPose));
-            bounds.AddSmallButton("<", () =>
+            composer.AddSmallButton("<", () =>
             {
                 // Wraps around: from index 0 of 3 poses, (0 + 3 − 1) % 3 = 2, the last pose.
                 Later(() => selectedPose = poses[(at + poses.Count - 1) % poses.Count]);
                 return true;
             }, ElementBounds.Fixed(125, py + 58, 30, 24), EnumButtonStyle.Normal);
-            bounds.AddStaticText(Lang.Get("figurines:pose-" + poses[at]), CairoFont.WhiteSmallText().WithOrientation(EnumTextOrientation.Center), ElementBounds.Fixed(160, py + 61, 120, 24));
-            bounds.AddSmallButton(">", () =>
+            composer.AddStaticText(Lang.Get("figurines:pose-" + poses[at]), CairoFont.WhiteSmallText().WithOrientation(EnumTextOrientation.Center), ElementBounds.Fixed(160, py + 61, 120, 24));
+            composer.AddSmallButton(">", () =>
             {
                 Later(() => selectedPose = poses[(at + 1) % poses.Count]);
                 return true;
             }, ElementBounds.Fixed(285, py + 58, 30, 24), EnumButtonStyle.Normal);
 
-            bounds.AddSmallButton(Lang.Get("figurines:carve-select"), OnConfirm, ElementBounds.Fixed(dialogW - 150, py + 86, 150, 28), EnumButtonStyle.Normal);
+            composer.AddSmallButton(Lang.Get("figurines:carve-select"), OnConfirm, ElementBounds.Fixed(dialogW - 150, py + 86, 150, 28), EnumButtonStyle.Normal);
         }
 
         // Replaces the previous composer; the input and tab values are restored afterwards,
         // because the new elements start fresh.
-        SingleComposer = bounds.EndChildElements().Compose();
+        SingleComposer = composer.EndChildElements().Compose();
 
         var input = GuiComposerHelpers.GetTextInput(SingleComposer, "search");
         input.SetPlaceHolderText(Lang.Get("figurines:carve-search"));

@@ -111,7 +111,7 @@ public sealed class ItemFigurine : Item, IContainedMeshSource, IDisplayableProps
         // tier needs an existing "metals" attribute that holds a key for the material.
         foreach (var tier in new[] { "trader", "ruin" })
             if (world?.GetBlock(new AssetLocation("figurines:figurinebox-" + tier))?.Attributes is { } atts
-                && atts["metals"] is { Exists: true } pile && pile[material].Exists)
+                && atts["metals"] is { Exists: true } metals && metals[material].Exists)
                 return tier;
         return null;
     }
@@ -149,9 +149,9 @@ public sealed class ItemFigurine : Item, IContainedMeshSource, IDisplayableProps
         // Hands back a clone, so the mesher's stored mesh is never given to the container itself.
         if (FigurineMesher.IsDone(capi, data)) return FigurineMesher.TryGet(capi, data)?.Clone();
         // Not built yet - hold the placeholder, and mark the position so it is redrawn once built.
-        var slots = Pending.GetOrAdd(data.MeshKey, _ => new ConcurrentDictionary<BlockPos, byte>());
+        var positions = Pending.GetOrAdd(data.MeshKey, _ => new ConcurrentDictionary<BlockPos, byte>());
         // The position is copied because BlockPos is mutable and the caller may go on to reuse it.
-        if (atBlockPos != null) slots[atBlockPos.Copy()] = 0;
+        if (atBlockPos != null) positions[atBlockPos.Copy()] = 0;
         // TryAdd lets only the first caller for a mesh key queue a build, and later callers only
         // add their positions.
         if (Queued.TryAdd(data.MeshKey, 0)) {

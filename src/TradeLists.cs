@@ -28,13 +28,13 @@ namespace Figurines
             int added = 0, lists = 0;
             foreach (IAsset file in api.Assets.GetMany("config/figurines/trading"))
             {
-                JArray map;
+                JArray lines;
                 // A leading byte-order mark left by the UTF-8 decoding is trimmed before parsing;
                 // a file that still cannot be parsed is logged and skipped as a whole.
-                try { map = JArray.Parse(Encoding.UTF8.GetString(file.Data).TrimStart('\uFEFF')); }
+                try { lines = JArray.Parse(Encoding.UTF8.GetString(file.Data).TrimStart('\uFEFF')); }
                 catch (Exception e) { api.Logger.Error("[Figurines] Cannot read {0}: {1}", file.Location, e.Message); continue; }
 
-                foreach (JObject line in map.OfType<JObject>())
+                foreach (JObject line in lines.OfType<JObject>())
                 {
                     string path = (string)line["file"];
                     if (path == null) continue;
@@ -42,8 +42,8 @@ namespace Figurines
                     // this patch line.
                     IAsset listAsset = api.Assets.TryGet(new AssetLocation(path), true);
                     if (listAsset == null) { api.Logger.Warning("[Figurines] Trade list {0} not found - skipped", path); continue; }
-                    JObject lstJson;
-                    try { lstJson = JObject.Parse(Encoding.UTF8.GetString(listAsset.Data).TrimStart('\uFEFF')); }
+                    JObject listJson;
+                    try { listJson = JObject.Parse(Encoding.UTF8.GetString(listAsset.Data).TrimStart('\uFEFF')); }
                     catch (Exception e) { api.Logger.Error("[Figurines] Cannot read trade list {0}: {1}", path, e.Message); continue; }
 
                     // The count before this line shows whether anything was appended, so an
@@ -55,7 +55,7 @@ namespace Figurines
                         if (entries == null || entries.Count == 0) continue;
                         // Entries go into the list array under the selling or buying section; a
                         // list without that section skips only that side.
-                        JArray target = lstJson[key]?["list"] as JArray;
+                        JArray target = listJson[key]?["list"] as JArray;
                         if (target == null)
                         {
                             api.Logger.Warning("[Figurines] Trade list {0} has no {1} list - our {1} entries skipped", path, key);
@@ -72,7 +72,7 @@ namespace Figurines
 
                     // The extended list is written back as compact JSON, replacing the asset's
                     // bytes for every later reader.
-                    listAsset.Data = Encoding.UTF8.GetBytes(lstJson.ToString(Newtonsoft.Json.Formatting.None));
+                    listAsset.Data = Encoding.UTF8.GetBytes(listJson.ToString(Newtonsoft.Json.Formatting.None));
                     lists++;
                 }
             }
