@@ -304,14 +304,13 @@ public static class FigurineMesher
         if (def.RemoveElements is { Length: > 0 })
             shape.Elements = Strip(shape.Elements, def.RemoveElements);
 
-        MeshData mesh;
         // MaterialSource gives every texture code the same atlas position, which is what paints
         // the whole model in one material.
         capi.Tesselator.TesselateShape(new TesselationMetaData() {
             TypeForLogging = typeForLogging,
             TexSource = new MaterialSource(capi, texture),
             WithJointIds = skinned && matrices != null
-        }, shape, out mesh);
+        }, shape, out MeshData mesh);
 
         // Vertices are bent by their joint matrices only when a pose was evaluated. Otherwise the
         // mesh stays in its rest pose.
@@ -587,7 +586,7 @@ public static class FigurineMesher
     /// meshes built off the main thread find them. Calling it again is
     /// harmless.
     /// </summary>
-    public static void PrepareTextures(ICoreClientAPI capi, System.Collections.Generic.IEnumerable<string> textures)
+    public static void PrepareTextures(ICoreClientAPI capi, IEnumerable<string> textures)
     {
         // Each MaterialSource built here inserts its texture if it is missing. This must run on
         // the main thread, or a missing texture throws NotReadyException. Textures already in the

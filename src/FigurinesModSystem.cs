@@ -226,7 +226,7 @@ public sealed class FigurinesModSystem : ModSystem
             var path = block.Code.Path;
             if (path.StartsWith("figurinemold-")) Handbook.HandbookGroups.AddSection(block, "figurines:handbook-metals-title", capi => CastableMetals());
             // Box entries show their metal shares, worked out by BoxText.
-            if (path.StartsWith("figurinebox-")) { var box = block; Handbook.HandbookGroups.AddSection(block, "figurines:handbook-box-title", capi => BoxText(box)); }
+            if (path.StartsWith("figurinebox-")) Handbook.HandbookGroups.AddSection(block, "figurines:handbook-box-title", capi => BoxText(block));
             if (path == "figurineblank" || path.StartsWith("figurinemold-") || path.StartsWith("figurinebox-"))
                 Handbook.HandbookGroups.AddSection(block, "figurines:handbook-guide-title", capi => Lang.Get("figurines:handbook-guide-text"));
         }
@@ -262,7 +262,7 @@ public sealed class FigurinesModSystem : ModSystem
         }
     }
 
-    // Every part of the family for one creature name, wyrm_small, wyrm_medium and wyrm share the name WYRM.
+    // The family a creature belongs to: wyrm-small, wyrm-medium and wyrm all share the family wyrm.
     string FamilyOf(string creature) => creature != null ? Creature(creature)?.GroupCode ?? creature : null;
 
     string FamilyName(string family)

@@ -167,7 +167,7 @@ public sealed class GuiDialogCarve : GuiDialogGeneric
             page = 0;
         }), CairoFont.WhiteSmallText(), CairoFont.WhiteSmallText().WithColor(GuiStyle.ActiveButtonTextColor), "filters");
 
-        var items = Shown().Skip(page * PerPage).Take(PerPage).ToList();
+        var items = shown.Skip(page * PerPage).Take(PerPage).ToList();
         // Shows a message instead of an empty grid when the filter and search match nothing.
         if (items.Count == 0) composer.AddStaticText(Lang.Get("figurines:carve-nothing"), CairoFont.WhiteSmallText(), ElementBounds.Fixed(0, y + 10, dialogW, 30));
 

@@ -141,7 +141,7 @@ public sealed class ItemFigurine : Item, IContainedMeshSource, IDisplayableProps
 
     public MeshData GenMesh(ItemSlot slot, ITextureAtlasAPI targetAtlas, BlockPos atBlockPos) {
         // The server draws no meshes, so it always gets null here.
-        if (api is not ICoreClientAPI capi) return null;  // the server draws no meshes
+        if (api is not ICoreClientAPI capi) return null;
         if (FigurineData.Of(slot.Itemstack, FigurineData.Key) is not { } data) return null;  // keep the placeholder
         // Asks the mesher for the mesh first, which can finish it at once, before checking whether
         // it is done.

@@ -143,8 +143,7 @@ namespace Figurines
             // item's default model.
             if (mesh == null) return null;
             // Fitted to the block the same way as the other figurines.
-            MeshData item = FigurineMesher.FitToBlock(mesh.Clone());
-            return refs[def.Key] = capi.Render.UploadMultiTextureMesh(item);
+            return refs[def.Key] = capi.Render.UploadMultiTextureMesh(FigurineMesher.FitToBlock(mesh.Clone()));
         }
 
         private static MeshData Build(ICoreClientAPI capi, SpecialDefinition def)
