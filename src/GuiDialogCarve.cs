@@ -92,8 +92,8 @@ public sealed class GuiDialogCarve : GuiDialogGeneric
         // entry n.
         modTabs = all.Where(c => IsModded(c.Creature))
             .Select(c => new AssetLocation(c.Creature.Entity).Domain).Distinct()
-            .Select(d => (d, capi.ModLoader.GetMod(d)?.Info?.Name ?? Capitalise(d)))
-            .OrderBy(t => t.Item2).ToList();
+            .Select(d => (Domain: d, Name: capi.ModLoader.GetMod(d)?.Info?.Name ?? Capitalise(d)))
+            .OrderBy(t => t.Name).ToList();
 
         // With an empty list the default tuple has a null Creature, and Select then clears both
         // fields.
